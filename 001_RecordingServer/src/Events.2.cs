@@ -1,0 +1,6 @@
+using RecordingServerBase;
+
+namespace RecordingServer
+{
+	public delegate void RecorderCountEventHandler(object sender, RecorderCountEventArgs e);
+}
