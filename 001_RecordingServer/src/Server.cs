@@ -88,7 +88,7 @@ namespace RecordingServer
                     {
                         if (_recorderTimeout.ElapsedMilliseconds > recorder.TimeOut)
                         {
-                            recorder.Stop(awaitVideoCreation: true);
+                            recorder.Stop(isTimeout: true);
 
                             //find recorder to be deleted
                             stopped.Add(recorder);
@@ -591,8 +591,8 @@ namespace RecordingServer
                             {
                                 recorder
                                      = new Recorder(
-                                                 timeOut: _recorderTimeout.ElapsedMilliseconds + camera.TimeoutInMS,
-                                                 recorderInstance: recorderInstance,
+                                                 timeout: _recorderTimeout.ElapsedMilliseconds + camera.TimeoutInMS,
+                                                 recorder: recorderInstance,
                                                  senderIP: senderIP,
                                                  cameraID: camera.ID,
                                                  cameraIP: camera.IP.ToString(),
@@ -772,7 +772,7 @@ namespace RecordingServer
                     {
                         if (recorder.SenderGUID == senderGuid)
                         {
-                            recorder.Stop(awaitVideoCreation: false);
+                            recorder.Stop(isTimeout: false);
 
                             stopped.Add(recorder);
                         }

@@ -1,6 +1,0 @@
-using RecordingServerBase;
-
-namespace RecordingServer
-{
-	public delegate void RecorderCountEventHandler(object sender, RecorderCountEventArgs e);
-}
