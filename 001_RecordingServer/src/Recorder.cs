@@ -560,14 +560,14 @@ namespace RecordingServer
         #region error
 
         /// <summary>
-        /// Passes on the original sender, which is the FFMPEG recorder and not this wrapper, and is
-        /// not gated on the client connection.
+        /// Passes on this wrapper as the sender, as the server's handler reads it, and is not gated
+        /// on the client connection.
         /// </summary>
         void RecorderOnErrorRecordingStopped(object sender, System.EventArgs e)
         {
             if (OnRecorderError != null)
             {
-                OnRecorderError(sender, e);
+                OnRecorderError(this, e);
             }
         }
 

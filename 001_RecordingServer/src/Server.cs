@@ -181,8 +181,6 @@ namespace RecordingServer
         {
             try
             {
-                XmlLogger.OnLogEntry -= ResourceOnLogEntry;
-
                 _startDelayWatch.Stop();
                 _recordingTimer.Change(dueTime: -1, period: -1);
                 _recorderTimeout.Stop();
@@ -235,6 +233,7 @@ namespace RecordingServer
                 _uncList = new Dictionary<string,UNCAccessWithCredentials>();
 
                 Resource.Logger.Add("Server", "Stop", "Server stopped", LogLevelType.Info);
+                XmlLogger.OnLogEntry -= ResourceOnLogEntry;
 
                 if(_autoSendReport)
                 {
