@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Windows.Forms;
 using System.Threading;
+using System.Xml.Linq;
 
 using TcpLib;
 
@@ -210,7 +212,7 @@ namespace RecordingServer
 					}
 				case VideoEditJob.JobTypeEnum.Concat:
 					{
-						_concatFile = string.Format("{0}\\{1}.txt", Path.GetDirectoryName(job.DestinationFile), Guid.NewGuid().ToString());
+						_concatFile = Path.Combine(Path.GetDirectoryName(job.DestinationFile), string.Format("{0}.txt", Guid.NewGuid().ToString()));
 						if (File.Exists(_concatFile))
 							File.Delete(_concatFile);
 
@@ -222,7 +224,7 @@ namespace RecordingServer
 							}
 						}
 
-						return string.Format("-f concat -i \"{0}\" -c copy \"{1}\" -y", _concatFile, job.DestinationFile);
+						return string.Format("-f concat -safe 0 -i \"{0}\" -c copy \"{1}\" -y", _concatFile, job.DestinationFile);
 					}
 				default:
 					{
@@ -243,6 +245,23 @@ namespace RecordingServer
 
 		private void UpdateRecorderStatus(string message)
 		{
+			try
+			{
+				if (message == null || _statusConnection == null || _statusConnection.IsConnected == false)
+					return;
+
+				XDocument response = new XDocument();
+				response.Add(new XElement("Response"));
+				response.Root.Add(new XAttribute("Type", "VideoEditStatus"));
+				response.Root.Add(new XAttribute("Succeeded", true));
+				response.Root.Add(new XElement("Status", message));
+
+				_statusConnection.SendPacket(Encoding.UTF8.GetBytes(response.ToString(SaveOptions.DisableFormatting)));
+			}
+			catch (Exception ex)
+			{
+				Logger.Add("VideoEdit", "UpdateRecorderStatus", ex.ToString(), LogLevelType.Error);
+			}
 		}
 
 		private void ProcessExited(object sender, EventArgs e)
