@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Threading;
 
 using RecordingServerBase;
 using RecordingServerBase.Resource;
@@ -112,11 +114,10 @@ namespace RecordingServer
 				_process = FFMPEGInfo.CreateProcess(arguments);
 				_process.EnableRaisingEvents = true;
 				_process.Exited += ProcessExited;
-				_process.OutputDataReceived += ProcessOutputDataReceived;
-				_process.ErrorDataReceived += ProcessErrorDataReceived;
 				_process.Start();
-				_process.BeginOutputReadLine();
-				_process.BeginErrorReadLine();
+				// on threads of their own: under Mono each asynchronous read holds a pool thread, which the server's timers wait for
+				StartReading(_process.StandardOutput, ReadProgress);
+				StartReading(_process.StandardError, ReadMessage);
 
 				StartDelay = _startDelayWatch.ElapsedMilliseconds - _startDelay;
 				IsRecording = true;
@@ -141,7 +142,6 @@ namespace RecordingServer
 				if (_process != null && !_process.HasExited)
 				{
 					_process.StandardInput.Write("q");
-					_process.StandardInput.Flush();
 					if (!_process.WaitForExit(10000))
 					{
 						_process.Kill();
@@ -155,17 +155,24 @@ namespace RecordingServer
 			}
 		}
 
+		private static void StartReading(StreamReader reader, Action<string> readLine)
+		{
+			new Thread(() =>
+			{
+				string line;
+				while ((line = reader.ReadLine()) != null)
+				{
+					readLine(line);
+				}
+			}) { IsBackground = true }.Start();
+		}
+
 		/// <summary>
 		/// Reads the key=value lines of "-progress"; each report ends with its "progress" line.
 		/// </summary>
-		private void ProcessOutputDataReceived(object sender, DataReceivedEventArgs e)
+		private void ReadProgress(string line)
 		{
-			if (e.Data == null)
-			{
-				return;
-			}
-
-			string[] pair = e.Data.Split('=');
+			string[] pair = line.Split('=');
 			if (pair.Length != 2)
 			{
 				return;
@@ -204,13 +211,10 @@ namespace RecordingServer
 			}
 		}
 
-		private void ProcessErrorDataReceived(object sender, DataReceivedEventArgs e)
+		private void ReadMessage(string line)
 		{
-			if (e.Data != null)
-			{
-				_lastMessage = e.Data;
-				Logger.Add("FFMPEGRecorder", "ProcessErrorDataReceived", e.Data, LogLevelType.Debug);
-			}
+			_lastMessage = line;
+			Logger.Add("FFMPEGRecorder", "ReadMessage", line, LogLevelType.Debug);
 		}
 
 		private void ProcessExited(object sender, EventArgs e)

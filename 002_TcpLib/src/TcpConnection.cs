@@ -79,9 +79,17 @@ namespace TcpLib
             }
         }
 
+        /// <summary>
+        /// Closes the connection. OnConnectionStateChanged tells of what the connection finds by
+        /// itself, so it is not raised here: the owner knows.
+        /// </summary>
         public void Close()
         {
-            SetState(ConnectionStates.Closed);
+            lock (_stateLock)
+            {
+                ConnectionState = ConnectionStates.Closed;
+            }
+            _client.Close();
         }
 
         private void SetState(ConnectionStates state)
