@@ -47,13 +47,14 @@ namespace RecordingServer.Tests
 		}
 
 		[Fact]
-		public void ServerStop_RemovesEveryMount()
+		public void ServerStop_WithAClientConnected_RemovesEveryMount()
 		{
+			string output;
 			using (var client = new Client())
 			{
 				client.Request("<Command Type=\"MountDrives\">" + Mounts + "</Command>");
+				output = _server.Stop();
 			}
-			string output = _server.Stop();
 			Assert.Contains("Drive removed (0): R:", output);
 			Assert.Contains("Disconnected from UNC Path (0): \\\\fileserver\\archive", output);
 		}

@@ -100,7 +100,7 @@ namespace RecordingServer.Tests
 			{
 				client.Send("not xml");
 				client.Send("<Command Type=\"Format\"/>");
-				client.Send("<Command Type=\"GetVersion\"/>", pauseAfterLength: 300);
+				client.Send("<Command Type=\"GetVersion\"/>", pauseMidway: 300);
 				Assert.Equal("1.0.0.0", (string)client.Receive("GetVersion").Element("Version"));
 
 				var errors = client.Request("<Command Type=\"GetLog\"/>").Elements("LogEntry")

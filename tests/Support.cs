@@ -81,12 +81,14 @@ namespace RecordingServer.Tests
 	{
 		private readonly TcpClient _tcp = new TcpClient("127.0.0.1", 4001) { ReceiveTimeout = 60000 };
 
-		public void Send(string xml, int pauseAfterLength = 0)
+		/// <param name="pauseMidway">a pause after the first half of the packet, so that it arrives in two pieces</param>
+		public void Send(string xml, int pauseMidway = 0)
 		{
 			var data = Encoding.UTF8.GetBytes(xml);
 			_tcp.GetStream().Write(BitConverter.GetBytes(data.Length), 0, 4);
-			Thread.Sleep(pauseAfterLength);
-			_tcp.GetStream().Write(data, 0, data.Length);
+			_tcp.GetStream().Write(data, 0, data.Length / 2);
+			Thread.Sleep(pauseMidway);
+			_tcp.GetStream().Write(data, data.Length / 2, data.Length - data.Length / 2);
 		}
 
 		public XElement Receive()
