@@ -268,6 +268,10 @@ namespace RecordingServer
 		{
 			try
 			{
+				// Exited can come before ffmpeg's last lines are read; this waits for them
+				if (sender != null)
+					_process.WaitForExit();
+
 				VideoEditJob currentJob = _jobs[_jobIndex];
 				currentJob.DurationInMS = _watch.ElapsedMilliseconds;
 
