@@ -65,7 +65,7 @@ namespace RecordingServer
 		public bool NetUseDelete()
 		{
 			LastError = NetUseDel(null, _path, USE_LOTS_OF_FORCE);
-			_connected = LastError != 0;
+			_connected = _connected && LastError != 0;
 			Logger.Add("UNCAccessWithCredentials", "NetUseDelete", string.Format("Disconnected from UNC Path ({1}): {0}", _path, LastError), _connected ? LogLevelType.Error : LogLevelType.Info);
 			return !_connected;
 		}

@@ -1,22 +1,18 @@
 // Stand-in for Vlc.DotNet, the .NET wrapper of libVLC, which no registry serves here. libVLC is a
-// media engine and is not rebuilt: these classes hold what VLCRecorder and VlcPlayerHelper set and
+// media engine and is not rebuilt: these classes keep the properties VLCRecorder and VlcPlayerHelper set, and
 // play nothing.
 using System;
-using System.Collections.Generic;
 
 namespace Vlc.DotNet.Core
 {
 	public class VlcStartupOptions
 	{
-		private readonly List<string> _options = new List<string>();
-
 		public bool ScreenSaverEnabled { get; set; }
 
 		public bool IgnoreConfig { get; set; }
 
 		public void AddOption(string option)
 		{
-			_options.Add(option);
 		}
 	}
 
@@ -51,17 +47,12 @@ namespace Vlc.DotNet.Core.Medias
 {
 	public class LocationMedia
 	{
-		private readonly List<string> _options = new List<string>();
-		private readonly string _location;
-
 		public LocationMedia(string location)
 		{
-			_location = location;
 		}
 
 		public void AddOption(string option)
 		{
-			_options.Add(option);
 		}
 	}
 }
