@@ -73,14 +73,17 @@ namespace RecordingServer.Tests
 		}
 
 		[Fact]
-		public void TimeoutStopsTheRecorders_AndCompletesTheFile()
+		public void TimeoutStopsTheRecorders_AndCompletesTheFile_WhileAnotherStartArrives()
 		{
 			using (var client = new Client())
+			using (var other = new Client())
 			{
-				client.Request(Start(Sender, Camera(1, "FFMPEG", File("cam1"), 2000), Camera(2, "VLC", File("vlc"), 2000)));
+				client.Request(Start(Sender, Camera(1, "FFMPEG", File("cam1"), 2000), Camera(2, "FFMPEG", File("cam2"), 2000), Camera(3, "VLC", File("vlc"), 2000)));
 				_server.WaitForOutput("Recording timeout - Recorder stopped: Type: FFMPEG");
+				other.Request(Start(OtherSender, Camera(4, "FFMPEG", File("other"))));
 				_server.WaitForOutput("Recording timeout - Recorder stopped: Type: Vlc");
 				_server.WaitForOutput("Recorder count: 0");
+				Assert.DoesNotContain("Recorder timeout failed", _server.Output);
 			}
 			Assert.InRange(Duration(File("cam1.mp4")), 0.5, 4);
 		}

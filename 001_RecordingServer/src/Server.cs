@@ -623,7 +623,10 @@ namespace RecordingServer
 
                 foreach (var recorder in toStart)
                 {
-                    _recorder.Add(recorder);
+                    lock (_recordingTimer)
+                    {
+                        _recorder.Add(recorder);
+                    }
 
                     ThreadStart ts = () =>
                     {
@@ -757,69 +760,72 @@ namespace RecordingServer
         {
             try
             {
-                var stopped = new List<Recorder>();
-                System.Collections.Generic.IEnumerable<XElement> elements = null;
-                if (doc != null)
+                lock (_recordingTimer)
                 {
-                    elements = doc.Root.Elements("Recorder");
-                }
-
-                //stop all recordings for senderGUID if no recorders are specified
-                if (elements == null || elements.Count() == 0)
-                {
-                    foreach (var recorder in _recorder)
+                    var stopped = new List<Recorder>();
+                    System.Collections.Generic.IEnumerable<XElement> elements = null;
+                    if (doc != null)
                     {
-                        if (recorder.SenderGUID == senderGuid)
-                        {
-                            recorder.Stop(isTimeout: false);
-
-                            stopped.Add(recorder);
-                        }
+                        elements = doc.Root.Elements("Recorder");
                     }
-                    if (stopped.Count > 0)
-                    {
-                        foreach(var rec in stopped)
-                        {
-                            _recorder.Remove(rec);
-                        }
-                        this.OnRecorderChanged();
-                    }
-                }
-                //else stop all specified recorders
-                else
-                {
-                    //find recorder for stop command
-                    foreach (var element in elements)
-                    {
-                        try
-                        {
-                            var recorderID = int.Parse(element.Attribute("RecorderID").Value);
 
-                            foreach (var recorder in _recorder)
+                    //stop all recordings for senderGUID if no recorders are specified
+                    if (elements == null || elements.Count() == 0)
+                    {
+                        foreach (var recorder in _recorder)
+                        {
+                            if (recorder.SenderGUID == senderGuid)
                             {
-                                if (recorderID == recorder.RecorderIndex && recorder.SenderGUID == senderGuid)
-                                {
-                                    recorder.Stop(false);
-                                    stopped.Add(recorder);
-                                    break;
-                                }
+                                recorder.Stop(isTimeout: false);
+
+                                stopped.Add(recorder);
                             }
                         }
-                        catch (Exception ex)
+                        if (stopped.Count > 0)
                         {
-                            Resource.Logger.Add("Server", "StopRecording", ex.ToString(), LogLevelType.Error);
+                            foreach(var rec in stopped)
+                            {
+                                _recorder.Remove(rec);
+                            }
+                            this.OnRecorderChanged();
                         }
                     }
-                    if (stopped.Count > 0)
+                    //else stop all specified recorders
+                    else
                     {
-                        foreach(var rec in stopped)
+                        //find recorder for stop command
+                        foreach (var element in elements)
                         {
-                            _recorder.Remove(rec);
+                            try
+                            {
+                                var recorderID = int.Parse(element.Attribute("RecorderID").Value);
+
+                                foreach (var recorder in _recorder)
+                                {
+                                    if (recorderID == recorder.RecorderIndex && recorder.SenderGUID == senderGuid)
+                                    {
+                                        recorder.Stop(false);
+                                        stopped.Add(recorder);
+                                        break;
+                                    }
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Resource.Logger.Add("Server", "StopRecording", ex.ToString(), LogLevelType.Error);
+                            }
                         }
-                        this.OnRecorderChanged();
+                        if (stopped.Count > 0)
+                        {
+                            foreach(var rec in stopped)
+                            {
+                                _recorder.Remove(rec);
+                            }
+                            this.OnRecorderChanged();
+                        }
                     }
+                    return stopped;
                 }
-                return stopped;
             }
             catch (Exception ex)
             {
@@ -834,15 +840,18 @@ namespace RecordingServer
         /// <returns>list of stopped recorders</returns>
         private List<Recorder> StopAllRecordings()
         {
-            var stopped = new List<Recorder>();
-            foreach (var recorder in _recorder)
+            lock (_recordingTimer)
             {
-                recorder.Stop(false);
-                stopped.Add(recorder);
+                var stopped = new List<Recorder>();
+                foreach (var recorder in _recorder)
+                {
+                    recorder.Stop(false);
+                    stopped.Add(recorder);
+                }
+                _recorder = new List<Recorder>();
+                this.OnRecorderChanged();
+                return stopped;
             }
-            _recorder = new List<Recorder>();
-            this.OnRecorderChanged();
-            return stopped;
         }
 
         private void SetLogLevel(XDocument command)
@@ -1010,11 +1019,14 @@ namespace RecordingServer
                     response.Root.Add(new XAttribute("Succeeded", true));
 
                     //check recorders for matching IP
-                    foreach (var recorder in _recorder)
+                    lock (_recordingTimer)
                     {
-                        if (recorder.SenderIP == connection.RemoteIPAddress)
+                        foreach (var recorder in _recorder)
                         {
-                            response.Root.Add(CreateRecorderNode(recorder));
+                            if (recorder.SenderIP == connection.RemoteIPAddress)
+                            {
+                                response.Root.Add(CreateRecorderNode(recorder));
+                            }
                         }
                     }
 
@@ -1040,11 +1052,14 @@ namespace RecordingServer
                     response.Root.Add(new XAttribute("Succeeded", true));
 
                     //check recorders for matching senderGUID
-                    foreach (var recorder in _recorder)
+                    lock (_recordingTimer)
                     {
-                        if (recorder.SenderGUID == senderGUID || senderGUID == Guid.Empty || allCameras)
+                        foreach (var recorder in _recorder)
                         {
-                            response.Root.Add(CreateRecorderNode(recorder));
+                            if (recorder.SenderGUID == senderGUID || senderGUID == Guid.Empty || allCameras)
+                            {
+                                response.Root.Add(CreateRecorderNode(recorder));
+                            }
                         }
                     }
 
@@ -1070,11 +1085,14 @@ namespace RecordingServer
                     response.Root.Add(new XAttribute("Succeeded", true));
 
                     //check recorders for matching senderGUID
-                    foreach (var recorder in _recorder)
+                    lock (_recordingTimer)
                     {
-                        if (recorder.SenderGUID == senderGUID)
+                        foreach (var recorder in _recorder)
                         {
-                            response.Root.Add(CreateRecorderNode(recorder));
+                            if (recorder.SenderGUID == senderGUID)
+                            {
+                                response.Root.Add(CreateRecorderNode(recorder));
+                            }
                         }
                     }
 
@@ -1097,11 +1115,14 @@ namespace RecordingServer
                 {
                     if (!allCameras)
                     {
-                        foreach (var recorder in _recorder)
+                        lock (_recordingTimer)
                         {
-                            if (recorder.SenderGUID == senderGuid)
+                            foreach (var recorder in _recorder)
                             {
-                                count++;
+                                if (recorder.SenderGUID == senderGuid)
+                                {
+                                    count++;
+                                }
                             }
                         }
                     }
