@@ -123,6 +123,8 @@ namespace RecordingServer.Tests
 				Assert.Equal("false", (string)stopped.Attribute("Succeeded"));
 				Assert.Equal("false", (string)stopped.Element("Recorder").Attribute("IsRecording"));
 				Assert.Contains("Unknown recording type: Tape", _server.Output);
+
+				Assert.Equal("false", (string)client.Request(Start(Sender, Camera(4, "Tape", File("tape")))).Attribute("Succeeded"));
 			}
 		}
 

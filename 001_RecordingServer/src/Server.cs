@@ -619,7 +619,7 @@ namespace RecordingServer
 
                 // Start all recordings in parallel in separate threads
                 int recorderStarted = 0;
-                var waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
+                var waitHandle = new EventWaitHandle(toStart.Count == 0, EventResetMode.ManualReset);
 
                 foreach (var recorder in toStart)
                 {
@@ -956,7 +956,7 @@ namespace RecordingServer
 
                     response.Root.Add(new XAttribute("Type", type));
 
-                    bool success = true;
+                    bool success = recorderList.Count > 0;
                     foreach (var item in recorderList)
                     {
                         if (!item.IsRecording)
