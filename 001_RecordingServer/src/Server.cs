@@ -1111,7 +1111,7 @@ namespace RecordingServer
             {
                 //count recorders for given senderGUID
                 int count = 0;
-                if (senderGuid != Guid.Empty)
+                if (senderGuid != Guid.Empty || allCameras)
                 {
                     if (!allCameras)
                     {
