@@ -14,7 +14,7 @@ namespace RecordingServer
     internal class Recorder
     {
         private static int _indexCounter;
-        private object _lockObject = new object();
+        private static object _lockObject = new object();
 
         #region index counter
 
@@ -25,9 +25,8 @@ namespace RecordingServer
                 lock (_lockObject)
                 {
                     // Hands out the current value and advances the shared counter, so every read
-                    // yields a new number. The counter is static while the lock object belongs to
-                    // each instance, so two recorders built at the same time are not serialized
-                    // against each other by this lock.
+                    // yields a new number. The lock object is static like the counter, so two
+                    // recorders built at the same time on different threads get different numbers.
                     return _indexCounter++;
                 }
             }
