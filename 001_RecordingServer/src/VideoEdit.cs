@@ -268,9 +268,12 @@ namespace RecordingServer
 		{
 			try
 			{
-				// Exited can come before ffmpeg's last lines are read; this waits for them
+				// Exited can come before ffmpeg's last lines are read; this waits for them, then frees the process
 				if (sender != null)
+				{
 					_process.WaitForExit();
+					_process.Dispose();
+				}
 
 				VideoEditJob currentJob = _jobs[_jobIndex];
 				currentJob.DurationInMS = _watch.ElapsedMilliseconds;
@@ -288,6 +291,7 @@ namespace RecordingServer
 				_jobIndex++;
 				if (_jobIndex < _jobs.Count)
 				{
+					_watch.Restart();
 					StartJob(_jobs[_jobIndex]);
 				}
 				else
