@@ -16,6 +16,7 @@ namespace RecordingServer
 			{
 				RegistryKey environmentKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Session Manager\Environment");
 				string processorArchitecture = (string)environmentKey.GetValue("PROCESSOR_ARCHITECTURE");
+				environmentKey.Close();
 				if (processorArchitecture.Equals("x86"))
 				{
 					VlcContext.LibVlcDllsPath = "C:\\Program Files\\VideoLAN\\VLC\\";
