@@ -26,7 +26,7 @@ namespace RecordingServer.Tests
 		{
 			var info = new ProcessStartInfo("mono", "RecordingServer.exe")
 			{
-				WorkingDirectory = Path.Combine(Root, "001_RecordingServer/bin/Debug/net48"),
+				WorkingDirectory = Path.Combine(Root, "RecordingServer/bin/Debug/net48"),
 				UseShellExecute = false,
 				RedirectStandardInput = true,
 				RedirectStandardOutput = true
