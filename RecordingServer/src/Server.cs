@@ -19,12 +19,12 @@ namespace RecordingServer
     public class Server
     {
         private List<TcpConnection> _connections = new List<TcpConnection>();
-        private System.ComponentModel.BackgroundWorker _connectionThread;
+        private BackgroundWorker _connectionThread;
         private UTF8Encoding _encoding = new UTF8Encoding();
         private TcpListener _listener;
         private System.Threading.Timer _recordingTimer;
         private System.Threading.Timer _reportTimer;
-        private System.Diagnostics.Stopwatch _startDelayWatch;
+        private Stopwatch _startDelayWatch;
         private List<Recorder> _recorder = new List<Recorder>();
         private Stopwatch _recorderTimeout = new Stopwatch();
         private bool _vlcInitDone;
@@ -57,10 +57,8 @@ namespace RecordingServer
             LogLevel = LogLevelType.Info;
 
             _listener = new TcpListener(new IPEndPoint(IPAddress.Any, 4001));
-            TimerCallback callback = new TimerCallback(RecordingTimerTick);
-            _recordingTimer = new System.Threading.Timer(callback: callback);
-            TimerCallback callback2 = new TimerCallback(ReportTimerTick);
-            _reportTimer = new System.Threading.Timer(callback: callback2);
+            _recordingTimer = new System.Threading.Timer(RecordingTimerTick);
+            _reportTimer = new System.Threading.Timer(ReportTimerTick);
             _reportTimer.Change(dueTime: 0, period: 3600000);
             _connectionThread = new BackgroundWorker();
             _connectionThread.WorkerSupportsCancellation = true;
@@ -763,7 +761,7 @@ namespace RecordingServer
                 lock (_recordingTimer)
                 {
                     var stopped = new List<Recorder>();
-                    System.Collections.Generic.IEnumerable<XElement> elements = null;
+                    IEnumerable<XElement> elements = null;
                     if (doc != null)
                     {
                         elements = doc.Root.Elements("Recorder");

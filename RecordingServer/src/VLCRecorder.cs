@@ -63,8 +63,7 @@ namespace RecordingServer
 					media.AddOption(":rtsp-pwd=" + _camera.Password);
 				}
 
-				string filename = string.Empty;
-				filename = string.Format("{0}.{1}", _camera.Filename, _camera.Muxer);
+				string filename = string.Format("{0}.{1}", _camera.Filename, _camera.Muxer);
 
 				string recordOptions;
 				if (_camera.EnableTranscoding == true)

@@ -36,7 +36,7 @@ namespace RecordingServer
 
 		public void Batch(List<VideoEditJob> jobs)
 		{
-			if (_watch != null == true)
+			if (_watch != null)
 				return;
 
 			_jobs = jobs;
@@ -48,7 +48,7 @@ namespace RecordingServer
 
 			if (_waitHandle.WaitOne(10 * 60 * 60 * 1000) == false)
 			{
-				if (_process != null == true)
+				if (_process != null)
 				{
 					_process.Kill();
 				}
